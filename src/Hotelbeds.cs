@@ -28,8 +28,12 @@ namespace HotelSources
         /// Static and reassigned for search and checkrates calls, so its value depends on the last
         /// operation run.
         /// </summary>
-        public static string HotelActionURL = "https://api.hotelbeds.com/hotel-api/1.0/hotels";
-        public static string HotelContentApiActionURL = "https://api.hotelbeds.com/hotel-content-api/1.0/hotels/";
+        /// <summary>
+        /// Supplier API host, from the HotelbedsBaseURL setting; declared first so the URLs below use it.
+        /// </summary>
+        public static string BaseURL = ConfigurationManager.AppSettings["HotelbedsBaseURL"] ?? "https://api.hotelbeds.com";
+        public static string HotelActionURL = BaseURL + "/hotel-api/1.0/hotels";
+        public static string HotelContentApiActionURL = BaseURL + "/hotel-content-api/1.0/hotels/";
 
         public static string imagepath = "http://photos.hotelbeds.com/giata/original/";
         string traceid = string.Empty;
@@ -117,7 +121,7 @@ namespace HotelSources
                         // HotelActionURL is static and CheckRates points it at the checkrates
                         // endpoint. It is reset here so the search always posts to the hotels
                         // endpoint.
-                        HotelActionURL = "https://api.hotelbeds.com/hotel-api/1.0/hotels";
+                        HotelActionURL = BaseURL + "/hotel-api/1.0/hotels";
                         // Multi-city searches were fully handled above. This branch only runs for
                         // a single city code.
                         if (!pSearchRequest.Request.HotelCity.HotelBedsCode.Contains(",") && GetSupplierRS(pRequest, HotelActionURL, ref searchRS))
@@ -444,10 +448,10 @@ namespace HotelSources
                     XmlNodeList hotels = xmlresult.SelectNodes("//availabilityRS/hotels/hotel");
                     foreach (XmlNode hotel in xmlresult.SelectNodes("//availabilityRS/hotels/hotel"))
                     {
-                        // ConversionRate is an instance field. It is replaced only when the
-                        // hotel's currency differs from the requested one, and otherwise keeps its
-                        // current value (initially 1). A missing conversion entry throws inside
+                        // ConversionRate is an instance field. It is 1 for a hotel in the requested
+                        // currency, else that currency's factor. A missing conversion entry throws inside
                         // this method's catch and stops parsing the remaining hotels.
+                        ConversionRate = decimal.One;
                         if (_searchRequest.GeneralInfo.RequestedCurrency.ToUpper() != hotel.Attributes["currency"].InnerText.ToUpper())
                             ConversionRate = _searchRequest.CurrencyConversion.Where(x => x.FromCurrency == (hotel.Attributes["currency"].InnerText.ToUpper())).FirstOrDefault().CurrentConversionFactor;
 
@@ -1448,7 +1452,7 @@ namespace HotelSources
                     {
                         Audit.Add(traceid, EventType.CheckRates.ToString(), "error while generating book request: Exception - " + exception.Message, exception.ToString(), "HotelBeds", false, "", "");
                     }
-                    HotelActionURL = "https://api.hotelbeds.com/hotel-api/1.0/checkrates";
+                    HotelActionURL = BaseURL + "/hotel-api/1.0/checkrates";
                     if (GetSupplierRS(pRequest, HotelActionURL, ref pBookingRS))
                     {
                         try
@@ -1654,7 +1658,7 @@ namespace HotelSources
                 {
                     Audit.HotelBookingLog(traceid, EventType.Book.ToString(), "HotelBeds:- error while generating book request: Exception- " + exception.Message, "", "", false);
                 }
-                bookingURL = "https://api.hotelbeds.com/hotel-api/1.0/bookings";
+                bookingURL = BaseURL + "/hotel-api/1.0/bookings";
                 // The supplier is called only when the IsBookingLive setting is exactly "1".
                 // Otherwise the attempt is logged as a failed interaction and an empty result is
                 // returned.
@@ -1949,7 +1953,7 @@ namespace HotelSources
                 {
                     // The cancellationFlag in the URL is what makes GetSupplierRS send a DELETE. A
                     // failed call returns the fixed text instead of a serialized response.
-                    if (GetSupplierRS("", "https://api.hotelbeds.com/hotel-api/1.0/bookings/" + CancelRequest.SupplierRef + "?cancellationFlag=CANCELLATION", ref pCancelBookingRS))
+                    if (GetSupplierRS("", BaseURL + "/hotel-api/1.0/bookings/" + CancelRequest.SupplierRef + "?cancellationFlag=CANCELLATION", ref pCancelBookingRS))
                     {
                         try
                         {
@@ -2000,7 +2004,7 @@ namespace HotelSources
                 string pResult = string.Empty;
                 // Rate comment details are requested for the check-in date, limited to entries 1
                 // to 100.
-                if (GetSupplierRS("", "https://api.hotelbeds.com/hotel-content-api/1.0/types/ratecommentdetails?code=" + code + "&fields=all&date=" + _searchRequest.Request.StayDateRange.Start.ToString("yyyy-MM-dd") + "&language=ENG&from=1&to=100", ref pResult))
+                if (GetSupplierRS("", BaseURL + "/hotel-content-api/1.0/types/ratecommentdetails?code=" + code + "&fields=all&date=" + _searchRequest.Request.StayDateRange.Start.ToString("yyyy-MM-dd") + "&language=ENG&from=1&to=100", ref pResult))
                 {
                     XmlDocument doc = new XmlDocument();
                     doc.LoadXml(pResult);
