@@ -150,7 +150,7 @@ namespace HotelSources
                     }
                 }
                 else
-                    Audit.Add(traceid, EventType.Search.ToString(), "Credentials Not Found", string.Empty, "HotelBeds", false, "", "");
+                    Audit.Add(pSearchRequest.TraceId, EventType.Search.ToString(), "Credentials Not Found", string.Empty, "HotelBeds", false, "", "");
             }
             catch (Exception ex)
             {
@@ -213,6 +213,8 @@ namespace HotelSources
                     Audit.Add(traceid, EventType.PriceRQRS.ToString(), "error while generating search request: Exception - " + exception.Message, exception.ToString(), "HotelBeds", false, "", "");
                 }
 
+                // HotelActionURL is static and CheckRates points it at the checkrates endpoint.
+                HotelActionURL = BaseURL + "/hotel-api/1.0/hotels";
                 if (pPriceRS != string.Empty || GetSupplierRS(request, HotelActionURL, ref pPriceRS))
                 {
                     try
@@ -237,7 +239,7 @@ namespace HotelSources
                     Audit.Add(traceid, EventType.PriceRQRS.ToString(), " exception while supplier interation: Exception ", string.Empty, "HotelBeds", false, request, pPriceRS);
             }
             else
-                Audit.Add(traceid, EventType.PriceRQRS.ToString(), "Credentials Not Found", string.Empty, "HotelBeds", false, "", "");
+                Audit.Add(pSearchRequest.TraceId, EventType.PriceRQRS.ToString(), "Credentials Not Found", string.Empty, "HotelBeds", false, "", "");
             return pRooms;
 
         }

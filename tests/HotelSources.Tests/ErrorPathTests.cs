@@ -1,0 +1,84 @@
+using System.Linq;
+using Core;
+using HotelBookingEngine;
+using Xunit;
+using static HotelSources.Tests.Supplier;
+
+namespace HotelSources.Tests
+{
+    /// <summary>The rules and failure paths that the jobs rest on.</summary>
+    public class ErrorPathTests
+    {
+        public ErrorPathTests()
+        {
+            Start();
+        }
+
+        [Fact]
+        public void AnAgentWithoutHotelbedsCredentialsGetsNothingAndIsLogged()
+        {
+            string traceId = NewTraceId();
+            HotelSearchRQ request = SearchRQ(traceId, "EUR", "1001");
+            request.AgentSupplierMapping = Mapping(Secret, "OTHER");
+            HotelSearchRS response = NewSearchRS();
+
+            new Hotelbeds().Search(request, ref response);
+
+            Assert.Empty(response.HotelStays);
+            Assert.Equal("", new Hotelbeds().Price(request, "101|1001"));
+            Assert.Contains(Log(traceId), l => l.Contains("Credentials Not Found"));
+        }
+
+        [Fact]
+        public void AWrongSecretIsRefusedBySupplierAndLogged()
+        {
+            string traceId = NewTraceId();
+            HotelSearchRQ request = SearchRQ(traceId, "EUR", "1001");
+            request.AgentSupplierMapping = Mapping("wrong-secret");
+            HotelSearchRS response = NewSearchRS();
+
+            new Hotelbeds().Search(request, ref response);
+
+            Assert.Empty(response.HotelStays);
+            Assert.Contains(Log(traceId), l => l.Contains("supplier interation failed") && l.Contains("Authentication failed"));
+        }
+
+        [Fact]
+        public void AMealTypeFiltersTheCachedSearch()
+        {
+            string traceId = NewTraceId();
+            HotelSearchRS all = NewSearchRS(), breakfast = NewSearchRS();
+            new Hotelbeds().Search(SearchRQ(traceId, "EUR", "1002,1001"), ref all);
+
+            new Hotelbeds().Search(SearchRQ(traceId, "EUR", "1002,1001", "BED & BREAKFAST"), ref breakfast);
+
+            Assert.Equal(2, all.HotelStays.Count);
+            // 1002 sells room only; 1001's breakfast rate is 3 nights x 2 adults x 52.00.
+            HotelStay stay = Assert.Single(breakfast.HotelStays);
+            Assert.Equal("101|1001|BED & BREAKFAST", stay.BasicPropertyInfo.HotelCode);
+            Assert.Equal(312.00m, stay.TotalAmount);
+            Assert.Equal("BED & BREAKFAST", stay.BasicPropertyInfo.Meals);
+        }
+
+        [Fact]
+        public void PriceWithNothingCachedSearchesAfreshAfterACheckRates()
+        {
+            string traceId = NewTraceId();
+            new Hotelbeds().CheckRates(CheckRatesRQ(traceId, SearchAndPrice(traceId).RoomTypes[0].RoomTypeCode));
+
+            HotelRoomRS rooms = Common.Deserialize<HotelRoomRS>(new Hotelbeds().Price(SearchRQ(NewTraceId(), "EUR", "1001"), "101|1001"));
+
+            Assert.Equal(3, rooms.RoomTypes.Length);
+        }
+
+        [Fact]
+        public void CancelOfAnUnknownReferenceFindsNone()
+        {
+            string traceId = NewTraceId();
+
+            string result = new Hotelbeds().CancelBookingRQRS(new HotelCancelRQRS { TraceId = traceId, AgentSupplierMapping = Mapping(), FileBookingId = "FB-1", SupplierRef = "102-999999" });
+
+            Assert.Equal("No Reference Found!", result);
+        }
+    }
+}
