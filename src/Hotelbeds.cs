@@ -25,13 +25,13 @@ namespace HotelSources
         public static string _password = string.Empty;
         HotelSearchRQ _searchRequest;
         /// <summary>
-        /// Static and reassigned for search and checkrates calls, so its value depends on the last
-        /// operation run.
-        /// </summary>
-        /// <summary>
         /// Supplier API host, from the HotelbedsBaseURL setting; declared first so the URLs below use it.
         /// </summary>
         public static string BaseURL = ConfigurationManager.AppSettings["HotelbedsBaseURL"] ?? "https://api.hotelbeds.com";
+        /// <summary>
+        /// Static and reassigned for search and checkrates calls, so its value depends on the last
+        /// operation run.
+        /// </summary>
         public static string HotelActionURL = BaseURL + "/hotel-api/1.0/hotels";
         public static string HotelContentApiActionURL = BaseURL + "/hotel-content-api/1.0/hotels/";
 

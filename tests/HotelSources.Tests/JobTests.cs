@@ -49,7 +49,7 @@ namespace HotelSources.Tests
         {
             HotelRoomRS rooms = SearchAndPrice(NewTraceId());
 
-            Assert.Equal("101|1001".Split('|')[1], rooms.HotelCode);
+            Assert.Equal("1001", rooms.HotelCode);
             Assert.Equal("Miramar Palma", rooms.HotelName);
             Assert.Equal(new[] { "DOUBLE STANDARD ROOM ONLY 240.00", "DOUBLE STANDARD BED AND BREAKFAST 312.00", "SUITE HALF BOARD 570.00" },
                 rooms.RoomTypes.Select(r => r.RoomType + " " + r.BoardBasis + " " + r.TotalPrice));
