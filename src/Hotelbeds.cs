@@ -68,6 +68,10 @@ namespace HotelSources
                     }
                     else
                     {
+                        // HotelActionURL is static and CheckRates points it at the checkrates
+                        // endpoint. It is reset here so the search always posts to the hotels
+                        // endpoint.
+                        HotelActionURL = BaseURL + "/hotel-api/1.0/hotels";
                         try
                         {
                             if (pSearchRequest.Request.HotelCity.HotelBedsCode.Contains(","))
@@ -77,16 +81,21 @@ namespace HotelSources
                                 response_multi.HotelStays = new List<HotelStay>();
                                 response_multi.Filter = response.Filter;
                                 // One supplier request per comma-separated city code. Each request
-                                // is built with that city code and parsed into the shared
-                                // response_multi, which is merged into response at line 85.
+                                // is built with that city code, has its own response text and is
+                                // parsed, one at a time, into response_multi, which is merged into
+                                // response below.
                                 Parallel.ForEach(pSearchRequest.Request.HotelCity.HotelBedsCode.Split(','), CityCode =>
                                 {
+                                    string searchRS = string.Empty;
                                     string RQ = GetSearchRQ(CityCode);
                                     if (GetSupplierRS(RQ, HotelActionURL, ref searchRS))
                                     {
-                                        RequestXml += RQ;
-                                        ResponseXml += searchRS;
-                                        GetSearchRS(searchRS, ref response_multi, ref SupplierCount, ref ParseCount);
+                                        lock (response_multi)
+                                        {
+                                            RequestXml += RQ;
+                                            ResponseXml += searchRS;
+                                            GetSearchRS(searchRS, ref response_multi, ref SupplierCount, ref ParseCount);
+                                        }
                                     }
                                     else
                                     {
@@ -118,10 +127,6 @@ namespace HotelSources
                             Audit.Add(traceid, EventType.Search.ToString(), "error while generating search request: Exception - " + ex.Message, ex.ToString(), "HotelBeds", false, "", "");
                         }
 
-                        // HotelActionURL is static and CheckRates points it at the checkrates
-                        // endpoint. It is reset here so the search always posts to the hotels
-                        // endpoint.
-                        HotelActionURL = BaseURL + "/hotel-api/1.0/hotels";
                         // Multi-city searches were fully handled above. This branch only runs for
                         // a single city code.
                         if (!pSearchRequest.Request.HotelCity.HotelBedsCode.Contains(",") && GetSupplierRS(pRequest, HotelActionURL, ref searchRS))
@@ -268,8 +273,8 @@ namespace HotelSources
 
         #region Common Methods
         /// <summary>
-        /// Builds the availability request body from the stored search request. An optional city
-        /// code is accepted.
+        /// Builds the availability request body from the stored search request. A city code, given
+        /// by a multi-city search, limits it to that supplier destination's hotels.
         /// </summary>
         private string GetSearchRQ(string CityCode = "")
         {
@@ -299,6 +304,10 @@ namespace HotelSources
                 xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(hotelRS);
             }
+            // Without hotel codes, a city code takes its hotels from the supplier's content API,
+            // whose document is read back the same way.
+            else if (!string.IsNullOrEmpty(CityCode))
+                xmlDoc.LoadXml(GetHotelIdByDestCodeRQ(CityCode));
             pRequest.Append(@"<availabilityRQ xmlns='http://www.hotelbeds.com/schemas/messages' xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' >");
             pRequest.Append(@"<stay checkIn='" + Criterion.StayDateRange.Start.ToString("yyyy-MM-dd") + @"' checkOut='" + Criterion.StayDateRange.End.ToString("yyyy-MM-dd") + @"' />");
             pRequest.Append("<occupancies>");
@@ -353,7 +362,7 @@ namespace HotelSources
                 pRequest.Append("</occupancy>");
             }
             pRequest.Append("</occupancies>");
-            if (!string.IsNullOrEmpty(Criterion.HotelCity.HotelBedsHC))
+            if (!string.IsNullOrEmpty(Criterion.HotelCity.HotelBedsHC) || !string.IsNullOrEmpty(CityCode))
             {
                 pRequest.Append(@"<hotels>");
                 for (int i = 0; i <= xmlDoc.SelectSingleNode("//hotels").SelectNodes("hotel").Count - 1; i++)

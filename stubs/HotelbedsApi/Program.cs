@@ -1,6 +1,7 @@
 // STAND-IN for the Hotelbeds supplier API, for the tests and the example only; not the supplier's service.
-// Written from what src/Hotelbeds.cs sends and reads. It answers the four calls the jobs make (availability,
-// checkrates, booking, cancellation) from the inventory file it is given; bookings live in memory.
+// Written from what src/Hotelbeds.cs sends and reads. It answers the calls the jobs make (availability,
+// checkrates, booking, cancellation) and the content API's hotel list of a destination, from the inventory file it
+// is given; bookings live in memory.
 // Every call must carry Api-Key (its key) and X-Signature (SHA-256 hex of key + secret + Unix seconds).
 // Usage: dotnet run --project stubs/HotelbedsApi -- <port> <apiKey> <secret> <inventory.xml>
 using System;
@@ -77,9 +78,11 @@ namespace HotelbedsApiStandIn
                     answer = Book(body);
                 else if (request.HttpMethod == "DELETE" && path.StartsWith("/hotel-api/1.0/bookings/"))
                     answer = Cancel(path.Substring("/hotel-api/1.0/bookings/".Length), request.QueryString["cancellationFlag"]);
+                else if (request.HttpMethod == "GET" && path == "/hotel-content-api/1.0/hotels")
+                    answer = Content(request.QueryString["destinationCode"]);
                 else
                     throw new ApiException(404, "No such operation.");
-                // No availability is answered with an empty hotels element written exactly so.
+                // No hotels are answered with an empty hotels element written exactly so.
                 string text = answer.Element(Ns + "hotels") is XElement hotels && !hotels.HasElements
                     ? "<availabilityRS xmlns=\"" + Ns + "\"><hotels total=\"0\"/></availabilityRS>"
                     : answer.ToString(SaveOptions.DisableFormatting);
@@ -159,6 +162,13 @@ namespace HotelbedsApiStandIn
             }
             return new XElement(Ns + "availabilityRS",
                 new XElement(Ns + "hotels", new XAttribute("checkIn", checkIn.ToString("yyyy-MM-dd")), new XAttribute("checkOut", checkOut.ToString("yyyy-MM-dd")), new XAttribute("total", found.Count), found));
+        }
+
+        /// <summary>The codes of the inventory's hotels in a destination.</summary>
+        XElement Content(string destination)
+        {
+            return new XElement(Ns + "hotelsRS", new XElement(Ns + "hotels",
+                inventory.Elements("hotel").Where(h => (string)h.Attribute("destinationCode") == destination).Select(h => new XElement(Ns + "hotel", new XAttribute("code", (string)h.Attribute("code"))))));
         }
 
         XElement CheckRates(XElement rq)

@@ -1,5 +1,5 @@
 -- Stand-in data: hotels of two cities (10 Palma, 20 London) whose HotelBeds codes are the supplier
--- stand-in's (stubs/HotelbedsApi/inventory.xml). 103 maps two codes, with stray commas; 104 has none.
+-- stand-in's (stubs/HotelbedsApi/inventory.xml), where London's lie in two destinations. 103 maps two codes, with stray commas; 104 has none.
 INSERT INTO HotelInfo VALUES (101, 10, '1001', 'Miramar Palma', '4', '39.5696', '2.6502', 'Air conditioning,Minibar', 'Pool,Spa');
 INSERT INTO HotelInfo VALUES (102, 10, ' 1002 ', 'Hostal Sol', '2', '39.5712', '2.6474', 'Fan', 'Terrace');
 INSERT INTO HotelInfo VALUES (103, 10, ',1003,1004,', 'Palma Bay Apartments', '3.5', '39.5510', '2.6237', 'Kitchenette', 'Beach access');
