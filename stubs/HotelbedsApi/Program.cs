@@ -84,7 +84,7 @@ namespace HotelbedsApiStandIn
                     throw new ApiException(404, "No such operation.");
                 // No hotels are answered with an empty hotels element written exactly so.
                 string text = answer.Element(Ns + "hotels") is XElement hotels && !hotels.HasElements
-                    ? "<availabilityRS xmlns=\"" + Ns + "\"><hotels total=\"0\"/></availabilityRS>"
+                    ? "<" + answer.Name.LocalName + " xmlns=\"" + Ns + "\"><hotels total=\"0\"/></" + answer.Name.LocalName + ">"
                     : answer.ToString(SaveOptions.DisableFormatting);
                 Reply(context, 200, Declaration + text);
             }
