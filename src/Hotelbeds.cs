@@ -19,20 +19,21 @@ namespace HotelSources
     public class Hotelbeds : IHotel
     {
         /// <summary>
-        /// Static: shared by all instances and set by getCredentials on every public call.
+        /// Set by getCredentials on every public call, per instance, so concurrent requests each
+        /// sign with their own agent's key.
         /// </summary>
-        public static string _userName = string.Empty;
-        public static string _password = string.Empty;
+        public string _userName = string.Empty;
+        public string _password = string.Empty;
         HotelSearchRQ _searchRequest;
         /// <summary>
         /// Supplier API host, from the HotelbedsBaseURL setting; declared first so the URLs below use it.
         /// </summary>
         public static string BaseURL = ConfigurationManager.AppSettings["HotelbedsBaseURL"] ?? "https://api.hotelbeds.com";
         /// <summary>
-        /// Static and reassigned for search and checkrates calls, so its value depends on the last
-        /// operation run.
+        /// Per instance, like the credentials, and reassigned for search and checkrates calls, so
+        /// its value depends on this instance's last operation.
         /// </summary>
-        public static string HotelActionURL = BaseURL + "/hotel-api/1.0/hotels";
+        public string HotelActionURL = BaseURL + "/hotel-api/1.0/hotels";
         public static string HotelContentApiActionURL = BaseURL + "/hotel-content-api/1.0/hotels/";
 
         public static string imagepath = "http://photos.hotelbeds.com/giata/original/";
@@ -68,9 +69,8 @@ namespace HotelSources
                     }
                     else
                     {
-                        // HotelActionURL is static and CheckRates points it at the checkrates
-                        // endpoint. It is reset here so the search always posts to the hotels
-                        // endpoint.
+                        // CheckRates points HotelActionURL at the checkrates endpoint. It is reset
+                        // here so the search always posts to the hotels endpoint.
                         HotelActionURL = BaseURL + "/hotel-api/1.0/hotels";
                         try
                         {
@@ -218,7 +218,7 @@ namespace HotelSources
                     Audit.Add(traceid, EventType.PriceRQRS.ToString(), "error while generating search request: Exception - " + exception.Message, exception.ToString(), "HotelBeds", false, "", "");
                 }
 
-                // HotelActionURL is static and CheckRates points it at the checkrates endpoint.
+                // CheckRates points HotelActionURL at the checkrates endpoint.
                 HotelActionURL = BaseURL + "/hotel-api/1.0/hotels";
                 if (pPriceRS != string.Empty || GetSupplierRS(request, HotelActionURL, ref pPriceRS))
                 {
@@ -2126,8 +2126,6 @@ namespace HotelSources
         private bool getCredentials(List<AgentSupplierMapping> AgentSupplierMapping)
         {
             string CurrencyCode = string.Empty;
-            // Credentials are stored in static fields, so every instance signs with the most
-            // recently loaded key.
             return Credentials.getCredentials(AgentSupplierMapping, ref _userName, ref _password, ref CurrencyCode, traceid, "HBS", true);
         }
 

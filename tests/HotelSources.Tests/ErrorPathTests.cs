@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading.Tasks;
 using Core;
 using HotelBookingEngine;
 using Xunit;
@@ -85,6 +86,22 @@ namespace HotelSources.Tests
 
             // 3 nights x 2 adults: 2001's room only at 60.00, 2002's breakfast at 48.00.
             Assert.Equal(new[] { ("201|2001", 360.00m), ("202|2002", 288.00m) }, response.HotelStays.Select(s => (s.BasicPropertyInfo.HotelCode, s.TotalAmount)).OrderBy(s => s.HotelCode));
+        }
+
+        [Fact]
+        public void SearchesOfTwoAgentsAtOnceEachGoOutWithTheirOwnCredentials()
+        {
+            for (int round = 0; round < 20; round++)
+            {
+                HotelSearchRQ good = SearchRQ(NewTraceId(), "EUR", "1001"), wrong = SearchRQ(NewTraceId(), "EUR", "1001");
+                wrong.AgentSupplierMapping = Mapping("wrong-secret");
+                HotelSearchRS goodRS = NewSearchRS(), wrongRS = NewSearchRS();
+
+                Parallel.Invoke(() => new Hotelbeds().Search(good, ref goodRS), () => new Hotelbeds().Search(wrong, ref wrongRS));
+
+                Assert.Single(goodRS.HotelStays);
+                Assert.Empty(wrongRS.HotelStays);
+            }
         }
 
         [Fact]

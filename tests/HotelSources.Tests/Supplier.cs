@@ -6,10 +6,6 @@ using System.Linq;
 using HotelBookingEngine;
 using HotelbedsApiStandIn;
 using SqlServerStandIn;
-using Xunit;
-
-// Hotelbeds keeps static state (credentials, action URL): the tests run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace HotelSources.Tests
 {
