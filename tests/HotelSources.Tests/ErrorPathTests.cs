@@ -65,9 +65,10 @@ namespace HotelSources.Tests
         public void PriceWithNothingCachedSearchesAfreshAfterACheckRates()
         {
             string traceId = NewTraceId();
-            new Hotelbeds().CheckRates(CheckRatesRQ(traceId, SearchAndPrice(traceId).RoomTypes[0].RoomTypeCode));
+            Hotelbeds hotel = new Hotelbeds();
+            hotel.CheckRates(CheckRatesRQ(traceId, SearchAndPrice(traceId).RoomTypes[0].RoomTypeCode));
 
-            HotelRoomRS rooms = Common.Deserialize<HotelRoomRS>(new Hotelbeds().Price(SearchRQ(NewTraceId(), "EUR", "1001"), "101|1001"));
+            HotelRoomRS rooms = Common.Deserialize<HotelRoomRS>(hotel.Price(SearchRQ(NewTraceId(), "EUR", "1001"), "101|1001"));
 
             Assert.Equal(3, rooms.RoomTypes.Length);
         }
@@ -76,13 +77,14 @@ namespace HotelSources.Tests
         public void AMultiCitySearchAfterACheckRatesFindsEachHotelOfEachDestinationOnce()
         {
             string traceId = NewTraceId();
-            new Hotelbeds().CheckRates(CheckRatesRQ(traceId, SearchAndPrice(traceId).RoomTypes[0].RoomTypeCode));
+            Hotelbeds hotel = new Hotelbeds();
+            hotel.CheckRates(CheckRatesRQ(traceId, SearchAndPrice(traceId).RoomTypes[0].RoomTypeCode));
             HotelSearchRQ request = SearchRQ(NewTraceId(), "GBP", null);
             // City 20's hotels lie in two supplier destinations: 2001 in LON, 2002 in LCY.
             request.Request.HotelCity = new HotelCity { HotelBedsCode = "LON,LCY", GTCityId = 20, CountryCode = "GB" };
             HotelSearchRS response = NewSearchRS();
 
-            new Hotelbeds().Search(request, ref response);
+            hotel.Search(request, ref response);
 
             // 3 nights x 2 adults: 2001's room only at 60.00, 2002's breakfast at 48.00.
             Assert.Equal(new[] { ("201|2001", 360.00m), ("202|2002", 288.00m) }, response.HotelStays.Select(s => (s.BasicPropertyInfo.HotelCode, s.TotalAmount)).OrderBy(s => s.HotelCode));
