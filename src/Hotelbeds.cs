@@ -125,6 +125,8 @@ namespace HotelSources
                         catch (Exception ex)
                         {
                             Audit.Add(traceid, EventType.Search.ToString(), "error while generating search request: Exception - " + ex.Message, ex.ToString(), "HotelBeds", false, "", "");
+                            // No request was built, so none goes out.
+                            return;
                         }
 
                         // Multi-city searches were fully handled above. This branch only runs for
