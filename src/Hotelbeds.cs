@@ -2109,11 +2109,11 @@ namespace HotelSources
             }
             catch (WebException webex)
             {
-                WebResponse resp = webex.Response;
                 // On an HTTP error the supplier's error body, or the exception message when there
                 // is no response, is wrapped by SerializeError. The caller receives it through
-                // pSearchRS with a false result.
-                pSearchRS = resp != null ? new StreamReader(resp.GetResponseStream()).ReadToEnd() : webex.Message;
+                // pSearchRS with a false result. The error response is disposed once read.
+                using (WebResponse resp = webex.Response)
+                    pSearchRS = resp != null ? new StreamReader(resp.GetResponseStream()).ReadToEnd() : webex.Message;
                 pSearchRS = Audit.SerializeError(pSearchRS, traceid);
                 return false;
             }
