@@ -290,8 +290,8 @@ namespace HotelSources
             StringBuilder pRequest = new StringBuilder();
             string hotelRS = string.Empty;
             XmlDocument xmlDoc = new XmlDocument();
-            // The supplier hotel codes are first loaded into a small XML document, and lines
-            // 303-306 read them back from it. Empty entries from leading, trailing or doubled
+            // The supplier hotel codes are first loaded into a small XML document, and the
+            // <hotels> loop below reads them back from it. Empty entries from leading, trailing or doubled
             // commas are dropped here.
             if (!string.IsNullOrEmpty(Criterion.HotelCity.HotelBedsHC))
             {
@@ -695,7 +695,7 @@ namespace HotelSources
                                     // Net value in the branch without a SellingRate. For example,
                                     // SellingRate 120 with Net 100 adds 120, and SellingRate null
                                     // with Net 300 and Rooms 3 adds 100. The running total is
-                                    // converted once, at line 642.
+                                    // converted once, when TotalAmount is set.
                                     ListofSupptotal += Math.Round((rate.SellingRate != null ? ((Convert.ToDecimal(rate.SellingRate) > Convert.ToDecimal(rate.Net)) ? Convert.ToDecimal(rate.SellingRate) : Convert.ToDecimal(rate.Net)) : Convert.ToDecimal(rate.Net) / Convert.ToInt16(rate.Rooms)), 2);
                                     ListofSuppGSTtotal += GSTCommissiontotal;
                                     boardBasis1 += (!string.IsNullOrEmpty(boardBasis1)) ? "," + MapHotelBoardBasis.GetMappedBoardBasis(rate.BoardName) : MapHotelBoardBasis.GetMappedBoardBasis(rate.BoardName);
@@ -1191,8 +1191,8 @@ namespace HotelSources
                         // Operator precedence matters here: the division by Rooms applies only to
                         // Net, and only when SellingRate is null. For example, SellingRate 320
                         // with Net 300 and Rooms 2 adds 320, while SellingRate null with Net 300
-                        // and Rooms 2 adds 150. The sum stays in the supplier currency until line
-                        // 1155.
+                        // and Rooms 2 adds 150. The sum stays in the supplier currency until it
+                        // is encoded into RoomTypeCode.
                         roomtype.TotalPrice = roomtype.TotalPrice + (Math.Round((rate.SellingRate != null ? ((Convert.ToDecimal(rate.SellingRate) > Convert.ToDecimal(rate.Net)) ? Convert.ToDecimal(rate.SellingRate) : Convert.ToDecimal(rate.Net)) : Convert.ToDecimal(rate.Net) / Convert.ToInt16(rate.Rooms)), 2));
 
                         CancelPenaltiesType objCancelPenalties = new CancelPenaltiesType();
@@ -1278,8 +1278,8 @@ namespace HotelSources
                     if (objfilteredcancellationlst.Count == 0)
                     {
                         // When no charge applies yet, a zero-amount free period runs from today to
-                        // the day before the earliest penalty start. It is later removed at line
-                        // 1161 because zero amounts are dropped.
+                        // the day before the earliest penalty start. It is later removed with the
+                        // other zero amounts.
                         List<DateTime> LeadDateList = objCancellationlst.OrderBy(i => i.Start).Select(o => o.Start).Distinct().ToList();
                         if (LeadDateList[0].Date > (DateTime.Now).Date)
                         {
@@ -1348,12 +1348,12 @@ namespace HotelSources
 
                     // The encoded tail carries the total, the supplier currency and the
                     // free-cancellation date, in the form total|currency|yyyy-MM-dd. It is built
-                    // before line 1155, so the total here is still the unconverted supplier
+                    // before the conversion below, so the total here is still the unconverted supplier
                     // amount, not the figure shown to the agent.
                     string CNX = "|" + EncryptInfo(Convert.ToString(roomtype.TotalPrice), filterdlist[0].Currency, cnclddt.Date);
                     roomtype.RoomTypeCode = roomtype.RoomTypeCode + "|" + SourceId.ToString() + (CNX);
                     // Conversion happens after the total is encoded into RoomTypeCode. Moving this
-                    // line above 1153 would change the encoded amount.
+                    // line above the encoding would change the encoded amount.
                     roomtype.TotalPrice = Math.Round(roomtype.TotalPrice * ConversionRate, 2);
 
 
@@ -1367,7 +1367,7 @@ namespace HotelSources
                         CancelPolicy.getDefaultCancelPolicy(ref ObjCnx, _searchRequest.Request.StayDateRange.End);
                     var objlst = ObjCnx.CancelPenalties.Where(x => x.AmountPercent != null).ToList();
                     // Every remaining penalty is overwritten with the full converted room total,
-                    // and its start is moved one day earlier. The per-window sums from line 1113
+                    // and its start is moved one day earlier. The per-window sums built above
                     // therefore affect only which windows survive, not the amounts shown.
                     objlst.ForEach(x => { x.AmountPercent.Amount = Convert.ToDecimal(roomtype.TotalPrice); x.Start = x.Start.AddDays(-1); });
                     if (roomtype.CancelPolicies != null && roomtype.CancelPolicies.CancelPenalties.Length != 0)
@@ -1841,7 +1841,7 @@ namespace HotelSources
                             {
                                 CommonCancelPolicy objcancellationpolicy = new CommonCancelPolicy();
                                 // Without supplier policies a fixed non-zero amount is used, so
-                                // this entry passes the non-zero filter at line 1596.
+                                // this entry passes the non-zero filter below.
                                 objcancellationpolicy.Amount = 100;
                                 objcancellationpolicy.End = Convert.ToDateTime(BookingRQ.StayDateRange.Start);
                                 objcancellationpolicy.Start = Convert.ToDateTime(DateTime.Now);
