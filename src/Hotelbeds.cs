@@ -295,14 +295,14 @@ namespace HotelSources
             // commas are dropped here.
             if (!string.IsNullOrEmpty(Criterion.HotelCity.HotelBedsHC))
             {
-                StringBuilder _tmp_hotelrs = new StringBuilder();
-                _tmp_hotelrs.Append(@"<hotelsRS><hotels>");
+                StringBuilder hotelCodesXml = new StringBuilder();
+                hotelCodesXml.Append(@"<hotelsRS><hotels>");
                 for (int i = 0; i < Criterion.HotelCity.HotelBedsHC.Split(',').Length; i++)
                 {
-                    if (!string.IsNullOrEmpty(Criterion.HotelCity.HotelBedsHC.Split(',')[i])) _tmp_hotelrs.Append(@"<hotel code='" + Criterion.HotelCity.HotelBedsHC.Split(',')[i] + @"'/>");
+                    if (!string.IsNullOrEmpty(Criterion.HotelCity.HotelBedsHC.Split(',')[i])) hotelCodesXml.Append(@"<hotel code='" + Criterion.HotelCity.HotelBedsHC.Split(',')[i] + @"'/>");
                 }
-                _tmp_hotelrs.Append(@"</hotels></hotelsRS>");
-                hotelRS = _tmp_hotelrs.ToString();
+                hotelCodesXml.Append(@"</hotels></hotelsRS>");
+                hotelRS = hotelCodesXml.ToString();
                 xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(hotelRS);
             }
@@ -674,7 +674,7 @@ namespace HotelSources
                             RoomsType roomtype = new RoomsType();
                             decimal AddCancel = 0;
                             string info = string.Empty;
-                            int RoonNo = 0;
+                            int RoomNo = 0;
                             List<CommonCancelPolicy> objCancellationlst = new List<CommonCancelPolicy>();
                             foreach (var rate in filterdlist)
                             {
@@ -718,7 +718,7 @@ namespace HotelSources
                                             // deadline starts on the 17th, or today if the 17th
                                             // has passed.
                                             obj.Start = ((Convert.ToDateTime(cnxpolicy.From).AddDays(-_searchRequest.Agent.PrePaymentDeadline) >= DateTime.Now.Date) ? Convert.ToDateTime(cnxpolicy.From).AddDays(-_searchRequest.Agent.PrePaymentDeadline) : DateTime.Now.Date);
-                                            obj.Room = RoonNo.ToString();
+                                            obj.Room = RoomNo.ToString();
                                             objCancellationlst.Add(obj);
                                             List<CancelPenaltyType> list = new List<CancelPenaltyType>();
                                             CancelPenaltyType objTemp = new CancelPenaltyType();
@@ -726,8 +726,8 @@ namespace HotelSources
                                             objTemp.AmountPercent.BasisType = AmountPercentTypeBasisType.Nights;
                                             if (j == 0)
                                             {
-                                                info += "Room" + RoonNo.ToString() + " " + Convert.ToDateTime(cnxpolicy.From).ToString("dd/MM/yyyy") + " Amount " + cnxpolicy.Amount + "<br/>";
-                                                RoonNo = RoonNo + 1;
+                                                info += "Room" + RoomNo.ToString() + " " + Convert.ToDateTime(cnxpolicy.From).ToString("dd/MM/yyyy") + " Amount " + cnxpolicy.Amount + "<br/>";
+                                                RoomNo = RoomNo + 1;
                                                 AddCancel += Math.Round(Convert.ToDecimal(cnxpolicy.Amount.Replace(",", ".")) * ConversionRate, 2);
                                                 objTemp.AmountPercent.Amount = AddCancel;
                                             }
@@ -749,7 +749,7 @@ namespace HotelSources
                                         obj.Amount = Math.Round(((rate.Net != null ? Convert.ToDecimal(rate.Net) : Convert.ToDecimal(rate.SellingRate)) / Convert.ToInt16(rate.Rooms)) * ConversionRate, 2);
                                         obj.End = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start);
                                         obj.Start = Convert.ToDateTime(DateTime.Now);
-                                        obj.Room = RoonNo.ToString();
+                                        obj.Room = RoomNo.ToString();
                                         objCancellationlst.Add(obj); //No cancellation Policy then take entire amount
                                         CancelPolicy.getDefaultCancelPolicy(ref objCancelPenalties, _searchRequest.Request.StayDateRange.End);
                                     }
@@ -757,7 +757,7 @@ namespace HotelSources
                                         roomtype.CancelPolicies.CancelPenalties = objCancelPenalties.CancelPenalties.ToArray();
                                     else
                                         roomtype.CancelPolicies = objCancelPenalties;
-                                    RoonNo = RoonNo + 1;
+                                    RoomNo = RoomNo + 1;
                                 }
                             }
 
@@ -933,11 +933,11 @@ namespace HotelSources
                 {
                     for (int i = 0; i <= (_searchRequest.Request.Rooms.Count() > 1 ? listconcepts.Count - 1 : 0); i++)
                     {
-                        for (int j = 0; j <= CommonMethod(Rooms, listconcepts, i, 1); j++)
+                        for (int j = 0; j <= LastMatchingRateIndex(Rooms, listconcepts, i, 1); j++)
                         {
-                            for (int k = 0; k <= CommonMethod(Rooms, listconcepts, i, 2); k++)
+                            for (int k = 0; k <= LastMatchingRateIndex(Rooms, listconcepts, i, 2); k++)
                             {
-                                for (int l = 0; l <= CommonMethod(Rooms, listconcepts, i, 3); l++)
+                                for (int l = 0; l <= LastMatchingRateIndex(Rooms, listconcepts, i, 3); l++)
                                 {
                                     roomtype = new RoomsType();
                                     RoomType = new List<string>();
@@ -1153,7 +1153,7 @@ namespace HotelSources
                     RoomsType roomtype = new RoomsType();
                     decimal AddCancel = 0;
                     string info = string.Empty;
-                    int RoonNo = 0;
+                    int RoomNo = 0;
                     List<CommonCancelPolicy> objCancellationlst = new List<CommonCancelPolicy>();
 
                     foreach (var rate in filterdlist)
@@ -1209,7 +1209,7 @@ namespace HotelSources
                                 // prepayment deadline.
                                 obj.End = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start).AddDays(-_searchRequest.Agent.PrePaymentDeadline);
                                 obj.Start = (((Convert.ToDateTime(cnxpolicy.From).AddDays(-_searchRequest.Agent.PrePaymentDeadline)).Date >= DateTime.Now.Date) ? Convert.ToDateTime(cnxpolicy.From).AddDays(-_searchRequest.Agent.PrePaymentDeadline) : DateTime.Now.Date);
-                                obj.Room = RoonNo.ToString();
+                                obj.Room = RoomNo.ToString();
                                 objCancellationlst.Add(obj);
                                 List<CancelPenaltyType> list = new List<CancelPenaltyType>();
                                 CancelPenaltyType objTemp = new CancelPenaltyType();
@@ -1218,8 +1218,8 @@ namespace HotelSources
 
                                 if (j == 0)
                                 {
-                                    info += "Room" + RoonNo.ToString() + " " + Convert.ToDateTime(cnxpolicy.From).ToString("dd/MM/yyyy") + " Amount " + cnxpolicy.Amount + " ";
-                                    RoonNo = RoonNo + 1;
+                                    info += "Room" + RoomNo.ToString() + " " + Convert.ToDateTime(cnxpolicy.From).ToString("dd/MM/yyyy") + " Amount " + cnxpolicy.Amount + " ";
+                                    RoomNo = RoomNo + 1;
                                     AddCancel += Math.Round(Convert.ToDecimal(cnxpolicy.Amount.Replace(",", ".")) * ConversionRate, 2);
                                     objTemp.AmountPercent.Amount = AddCancel;
                                     // j makes only the first policy of each rate add to AddCancel
@@ -1236,7 +1236,7 @@ namespace HotelSources
                             obj.Amount = Math.Round(((rate.Net != null ? Convert.ToDecimal(rate.Net) : Convert.ToDecimal(rate.SellingRate)) / Convert.ToInt16(rate.Rooms)) * ConversionRate, 2);
                             obj.End = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start);
                             obj.Start = Convert.ToDateTime(DateTime.Now);
-                            obj.Room = RoonNo.ToString();
+                            obj.Room = RoomNo.ToString();
                             objCancellationlst.Add(obj); //No cancellation Policy then take entire amount
                             CancelPolicy.getDefaultCancelPolicy(ref objCancelPenalties, _searchRequest.Request.StayDateRange.End);
                         }
@@ -1244,7 +1244,7 @@ namespace HotelSources
                             roomtype.CancelPolicies.CancelPenalties = objCancelPenalties.CancelPenalties.ToArray();
                         else
                             roomtype.CancelPolicies = objCancelPenalties;
-                        RoonNo = RoonNo + 1;
+                        RoomNo = RoomNo + 1;
                     }
 
                     // Room names and board names are joined per room ('^' and ',') and then
@@ -1545,7 +1545,7 @@ namespace HotelSources
                 response.Status = "Fail";
                 string info = string.Empty;
                 string Text = string.Empty;
-                int RoonNo = 0;
+                int RoomNo = 0;
                 List<CommonCancelPolicy> objCancellationlst = new List<CommonCancelPolicy>();
                 RoomsType roomtype = new RoomsType();
                 CommonCancelPolicy objcancellationpolicy;
@@ -1585,7 +1585,7 @@ namespace HotelSources
                                                 objcancellationpolicy.Amount = Math.Round(Convert.ToDecimal(Result.Hotel.TotalNet.Replace(",", ".")) / (Convert.ToInt16(bases.Rooms)) * ConversionRate, 2);
                                                 objcancellationpolicy.End = Convert.ToDateTime(CheckRatesRequest.StayDateRange.Start).AddDays(-CheckRatesRequest.Agent.PrePaymentDeadline);
                                                 objcancellationpolicy.Start = (((Convert.ToDateTime(cancelpolicy.From).AddDays(-CheckRatesRequest.Agent.PrePaymentDeadline)).Date >= DateTime.Now.Date) ? Convert.ToDateTime(cancelpolicy.From).AddDays(-CheckRatesRequest.Agent.PrePaymentDeadline) : DateTime.Now.Date);
-                                                objcancellationpolicy.Room = RoonNo.ToString();
+                                                objcancellationpolicy.Room = RoomNo.ToString();
                                                 objCancellationlst.Add(objcancellationpolicy);
                                                 List<CancelPenaltyType> list = new List<CancelPenaltyType>();
                                                 CancelPenaltyType objTemp = new CancelPenaltyType();
@@ -1593,7 +1593,7 @@ namespace HotelSources
                                                 objTemp.AmountPercent.BasisType = AmountPercentTypeBasisType.Nights;
                                                 if (s == 0)
                                                 {
-                                                    info += "Room" + RoonNo.ToString() + " " + Convert.ToDateTime(cancelpolicy.From).ToString("dd/MM/yyyy") + " Amount " + Result.Hotel.TotalNet + " ";
+                                                    info += "Room" + RoomNo.ToString() + " " + Convert.ToDateTime(cancelpolicy.From).ToString("dd/MM/yyyy") + " Amount " + Result.Hotel.TotalNet + " ";
                                                     AddCancel += Math.Round(Convert.ToDecimal(Result.Hotel.TotalNet.Replace(",", ".")) * ConversionRate, 2);
                                                     objTemp.AmountPercent.Amount = AddCancel;
                                                     s = s + 1;
@@ -1611,7 +1611,7 @@ namespace HotelSources
                                             objcancellationpolicy.Amount = Math.Round(((bases.Net != null ? Convert.ToDecimal(bases.Net) : Convert.ToDecimal(bases.SellingRate)) / Convert.ToInt16(bases.Rooms)) * ConversionRate, 2);
                                             objcancellationpolicy.End = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start);
                                             objcancellationpolicy.Start = Convert.ToDateTime(DateTime.Now);
-                                            objcancellationpolicy.Room = RoonNo.ToString();
+                                            objcancellationpolicy.Room = RoomNo.ToString();
                                             objCancellationlst.Add(objcancellationpolicy); //No cancellation Policy then take entire amount
                                             CancelPolicy.getDefaultCancelPolicy(ref objCancelPenalties, _searchRequest.Request.StayDateRange.End);
                                         }
@@ -1754,17 +1754,17 @@ namespace HotelSources
                         if (count != 0)
                         {
 
-                            int sourceLineNumber;
-                            sourceLineNumber = Convert.ToInt16(roomkeylst[i].Split('^')[count]);
-                            for (int k = 0; k <= BookRequest.Rooms[sourceLineNumber].Adults.Length - 1; k++)
+                            int roomIndex;
+                            roomIndex = Convert.ToInt16(roomkeylst[i].Split('^')[count]);
+                            for (int k = 0; k <= BookRequest.Rooms[roomIndex].Adults.Length - 1; k++)
                             {
-                                pRequest.Append(@"<pax roomId='" + roomNo.ToString() + "' type='AD' name='" + EscapeXml(BookRequest.Rooms[sourceLineNumber].Adults[k].FirstName) + @"' surname='" + EscapeXml(BookRequest.Rooms[sourceLineNumber].Adults[k].LastName) + @"'/>");
+                                pRequest.Append(@"<pax roomId='" + roomNo.ToString() + "' type='AD' name='" + EscapeXml(BookRequest.Rooms[roomIndex].Adults[k].FirstName) + @"' surname='" + EscapeXml(BookRequest.Rooms[roomIndex].Adults[k].LastName) + @"'/>");
                             }
-                            if (BookRequest.Rooms[sourceLineNumber].Childs != null && BookRequest.Rooms[sourceLineNumber].Childs.Length != 0)
+                            if (BookRequest.Rooms[roomIndex].Childs != null && BookRequest.Rooms[roomIndex].Childs.Length != 0)
                             {
-                                for (int m = 0; m <= BookRequest.Rooms[sourceLineNumber].Childs.Length - 1; m++)
+                                for (int m = 0; m <= BookRequest.Rooms[roomIndex].Childs.Length - 1; m++)
                                 {
-                                    pRequest.Append(@"<pax roomId='" + roomNo.ToString() + "' type='CH' name='" + EscapeXml(BookRequest.Rooms[sourceLineNumber].Childs[m].FirstName) + @"' surname='" + EscapeXml(BookRequest.Rooms[sourceLineNumber].Childs[m].LastName) + @"'/>");
+                                    pRequest.Append(@"<pax roomId='" + roomNo.ToString() + "' type='CH' name='" + EscapeXml(BookRequest.Rooms[roomIndex].Childs[m].FirstName) + @"' surname='" + EscapeXml(BookRequest.Rooms[roomIndex].Childs[m].LastName) + @"'/>");
                                 }
                             }
                             roomNo++;
@@ -2167,13 +2167,13 @@ namespace HotelSources
             Info = total + "|" + currency + "|" + dateTime.ToString("yyyy-MM-dd");
             return EncryptDecryptData.Encode(Info);
         }
-        private int CommonMethod(RoomStayCandidatesType[] Rooms, XmlNodeList listconcepts, int rooms, int roomnumber)
+        private int LastMatchingRateIndex(RoomStayCandidatesType[] Rooms, XmlNodeList listconcepts, int roomTypeIndex, int roomnumber)
         {
             // Returns the number of rates matching the given room's occupancy in room type
-            // 'rooms', minus one, for use as an inclusive loop bound. It returns 0 when there is
+            // 'roomTypeIndex', minus one, for use as an inclusive loop bound. It returns 0 when there is
             // no match or the room index is beyond the request.
             if (Rooms.Count() > roomnumber)
-                return (listconcepts.Item(rooms).SelectNodes("rates/rate[@adults='" + Rooms[roomnumber].GuestCounts.Where(a => a.PaxCode == "10").FirstOrDefault().Count + "' and @children='" + (Rooms[roomnumber].GuestCounts.Where(a => a.PaxCode == "8").FirstOrDefault() != null ? Rooms[roomnumber].GuestCounts.Where(a => a.PaxCode == "8").FirstOrDefault().Count : "0") + "']").Count == 0 ? 1 : listconcepts.Item(rooms).SelectNodes("rates/rate[@adults='" + Rooms[roomnumber].GuestCounts.Where(a => a.PaxCode == "10").FirstOrDefault().Count + "' and @children='" + (Rooms[roomnumber].GuestCounts.Where(a => a.PaxCode == "8").FirstOrDefault() != null ? Rooms[roomnumber].GuestCounts.Where(a => a.PaxCode == "8").FirstOrDefault().Count : "0") + "']").Count) - 1;
+                return (listconcepts.Item(roomTypeIndex).SelectNodes("rates/rate[@adults='" + Rooms[roomnumber].GuestCounts.Where(a => a.PaxCode == "10").FirstOrDefault().Count + "' and @children='" + (Rooms[roomnumber].GuestCounts.Where(a => a.PaxCode == "8").FirstOrDefault() != null ? Rooms[roomnumber].GuestCounts.Where(a => a.PaxCode == "8").FirstOrDefault().Count : "0") + "']").Count == 0 ? 1 : listconcepts.Item(roomTypeIndex).SelectNodes("rates/rate[@adults='" + Rooms[roomnumber].GuestCounts.Where(a => a.PaxCode == "10").FirstOrDefault().Count + "' and @children='" + (Rooms[roomnumber].GuestCounts.Where(a => a.PaxCode == "8").FirstOrDefault() != null ? Rooms[roomnumber].GuestCounts.Where(a => a.PaxCode == "8").FirstOrDefault().Count : "0") + "']").Count) - 1;
             return 0;
 
         }
