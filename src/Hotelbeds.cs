@@ -187,7 +187,7 @@ namespace HotelSources
             }
             catch (Exception ex)
             {
-                Audit.Add(traceid, EventType.Search.ToString(), ex.Message.ToString(), ex.ToString(), "HotelBeds", false, "", "");
+                Audit.Add(traceid, EventType.Search.ToString(), ex.Message, ex.ToString(), "HotelBeds", false, "", "");
             }
         }
 
@@ -313,7 +313,6 @@ namespace HotelSources
             pRequest.Append(@"<availabilityRQ xmlns='http://www.hotelbeds.com/schemas/messages' xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' >");
             pRequest.Append(@"<stay checkIn='" + Criterion.StayDateRange.Start.ToString("yyyy-MM-dd") + @"' checkOut='" + Criterion.StayDateRange.End.ToString("yyyy-MM-dd") + @"' />");
             pRequest.Append("<occupancies>");
-            int line = 1;
             List<GuestCountType> totalguests = new List<GuestCountType>();
             foreach (RoomStayCandidatesType occu in Criterion.Rooms)
             {
@@ -345,7 +344,6 @@ namespace HotelSources
 
                     }
                 }
-                line++;
             }
             foreach (GuestCountType totalguest in totalguests)
             {
@@ -355,7 +353,7 @@ namespace HotelSources
                 if (!string.IsNullOrEmpty(totalguest.Age))
                 {
                     pRequest.Append("\t<paxes>");
-                    for (int i = 0; i <= Convert.ToInt32(totalguest.Age.Split(',').Length) - 1; i++)
+                    for (int i = 0; i <= totalguest.Age.Split(',').Length - 1; i++)
                     {
                         pRequest.Append("<pax type='CH' age='" + totalguest.Age.Split(',')[i] + "'/>");
                     }
@@ -454,11 +452,9 @@ namespace HotelSources
                 XmlNode rootNode = xmlresult.SelectSingleNode("//availabilityRS/hotels");
                 if (rootNode != null)
                 {
-                    List<string> duplicateCheck = new List<string>();
                     // SupplierCount adds every <hotel> element anywhere in the document.
                     // ParseCount only grows for hotels that end up with a positive total.
                     SupplierCount += xmlresult.GetElementsByTagName("hotel").Count;
-                    XmlNodeList hotels = xmlresult.SelectNodes("//availabilityRS/hotels/hotel");
                     foreach (XmlNode hotel in xmlresult.SelectNodes("//availabilityRS/hotels/hotel"))
                     {
                         // ConversionRate is an instance field. It is 1 for a hotel in the requested
@@ -483,7 +479,7 @@ namespace HotelSources
                         if (string.IsNullOrEmpty(objHotelInfo.BasicPropertyInfo.HotelCode.Split('|')[0])) continue;
 
                         //for meal wise caching
-                        objHotelInfo.BasicPropertyInfo.HotelCode += (!string.IsNullOrEmpty(_searchRequest.Request.MealType)) ? "|" + _searchRequest.Request.MealType.ToString() : "";
+                        objHotelInfo.BasicPropertyInfo.HotelCode += (!string.IsNullOrEmpty(_searchRequest.Request.MealType)) ? "|" + _searchRequest.Request.MealType : "";
 
                         if (hotel.Attributes["name"] != null && string.IsNullOrEmpty(objHotelInfo.BasicPropertyInfo.HotelName))
                             objHotelInfo.BasicPropertyInfo.HotelName = hotel.Attributes["name"].InnerText;
@@ -507,22 +503,11 @@ namespace HotelSources
                         decimal ListofSupptotal = 0;
                         decimal ListofSuppGSTtotal = 0;
 
-                        XmlNodeList listOfRooms = hotel.SelectNodes("rooms/room");
-                        decimal Commissiontotal = 0;
                         decimal GSTCommissiontotal = 0;
 
                         string boardBasis = string.Empty;
                         string boardBasis1 = string.Empty;
-                        string boardBasis2 = string.Empty;
-                        string boardBasis3 = string.Empty;
-                        string boardBasis4 = string.Empty;
-                        string boardBasis5 = string.Empty;
 
-
-                        DateTime[] chktime = new DateTime[_searchRequest.Request.Rooms.Count()];
-
-                        List<string> chckTemp = new List<string>();
-                        List<string> roomList = new List<string>();
                         SerializeDeserialize<Hotel> des = new SerializeDeserialize<Hotel>();
 
                         Hotel htl = des.DeserializeData(hotel.OuterXml);
@@ -711,7 +696,7 @@ namespace HotelSources
                                             // mark. It is replaced before parsing, and the amount
                                             // is converted and rounded to 2 places.
                                             obj.Amount = Math.Round(Convert.ToDecimal(cnxpolicy.Amount.Replace(",", ".")) * ConversionRate, 2);
-                                            obj.End = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start);
+                                            obj.End = _searchRequest.Request.StayDateRange.Start;
                                             // The penalty start is moved earlier by the agent's
                                             // prepayment deadline but never before today. For
                                             // example, a policy from the 20th with a 3-day
@@ -732,7 +717,7 @@ namespace HotelSources
                                                 objTemp.AmountPercent.Amount = AddCancel;
                                             }
                                             DateTime dtFrom = Convert.ToDateTime(cnxpolicy.From);
-                                            DateTime StartDate = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start);
+                                            DateTime StartDate = _searchRequest.Request.StayDateRange.Start;
                                             // The penalty window runs from the supplier's date to
                                             // whichever is later: that date or the check-in date.
                                             CancelPolicy.getCancelPolicyDeadLine(ref objTemp, _searchRequest.Agent, dtFrom, (StartDate < dtFrom) ? dtFrom : StartDate, traceid, "HotelBeds", ref list);
@@ -747,8 +732,8 @@ namespace HotelSources
                                         // as the cancellation charge from now, so such a rate
                                         // always counts as non-refundable below.
                                         obj.Amount = Math.Round(((rate.Net != null ? Convert.ToDecimal(rate.Net) : Convert.ToDecimal(rate.SellingRate)) / Convert.ToInt16(rate.Rooms)) * ConversionRate, 2);
-                                        obj.End = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start);
-                                        obj.Start = Convert.ToDateTime(DateTime.Now);
+                                        obj.End = _searchRequest.Request.StayDateRange.Start;
+                                        obj.Start = DateTime.Now;
                                         obj.Room = RoomNo.ToString();
                                         objCancellationlst.Add(obj); //No cancellation Policy then take entire amount
                                         CancelPolicy.getDefaultCancelPolicy(ref objCancelPenalties, _searchRequest.Request.StayDateRange.End);
@@ -827,29 +812,19 @@ namespace HotelSources
                     searchTraceId = !string.IsNullOrEmpty(hotelId.Split('|')[2]) ? hotelId.Split('|')[2] : "";
                 }
 
-                string email = string.Empty;
-                string address = string.Empty;
-                string phoneNumber = string.Empty;
-                string city = string.Empty;
-
                 HotelRoomRS objresult = new HotelRoomRS();
 
                 List<RoomsType> lstrooms = new List<RoomsType>();
-                List<RoomsType> RoomTypelst = null;
-                List<RoomsType> FilteredRoomTypelst = new List<RoomsType>();
                 BasicAmenity RoomAmenities = new BasicAmenity();
                 string OtherAmenities = string.Empty;
 
                 XmlDocument xmlresult = new XmlDocument();
                 xmlresult.LoadXml(pPriceRS.Replace("<?xml version=\"1.0\" encoding=\"UTF-8\"?>", "").Replace("xmlns=\"http://www.hotelbeds.com/schemas/messages\"", "").Replace("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", "").Replace("schemaLocation=\"http://www.hotelbeds.com/schemas/messages\"", ""));
 
-                Image img = new Image();
                 objresult.EchoToken = _searchRequest.EchoToken;
                 objresult.TransactionIdentifier = traceid;
                 objresult.TimeStamp = DateTime.Now;
                 objresult.SourceId = (int)HotelSource.HotelBeds;
-
-                var Criterion = _searchRequest.Request;
 
                 // Price wraps the cached response in <HotelResults>, so the path only matches
                 // documents stored in that form. Anything else is reported as an expired session.
@@ -900,7 +875,7 @@ namespace HotelSources
                             
                             // Room types with the same total and the same room name are reduced to
                             // the first one.
-                            lstrooms = lstrooms.GroupBy(o => new { o.TotalPrice, o.RoomType }).Select(p => p.FirstOrDefault() as RoomsType).ToList().Distinct().ToList();
+                            lstrooms = lstrooms.GroupBy(o => new { o.TotalPrice, o.RoomType }).Select(p => p.FirstOrDefault()).ToList().Distinct().ToList();
 
                             objresult.RoomTypes = lstrooms.ToArray();                            
                             pRooms = Common.Serialize(objresult);
@@ -968,8 +943,6 @@ namespace HotelSources
                 string searchTraceId = string.Empty;
                 HotelRoomRS objresult = new HotelRoomRS();
                 List<RoomsType> lstrooms = new List<RoomsType>();
-                List<RoomsType> RoomTypelst = null;
-                List<RoomsType> FilteredRoomTypelst = new List<RoomsType>();
                 BasicAmenity RoomAmenities = new BasicAmenity();
                 string OtherAmenities = string.Empty;
 
@@ -986,12 +959,12 @@ namespace HotelSources
                 {
                     foreach (XmlNode hotel in rootNode.SelectNodes("//hotel"))
                     {
-                        if (hotel.Attributes["code"].InnerText == pSearchRequest.Request.HotelCity.HotelBedsHC.ToString().TrimStart(',').TrimEnd(','))
+                        if (hotel.Attributes["code"].InnerText == pSearchRequest.Request.HotelCity.HotelBedsHC.TrimStart(',').TrimEnd(','))
                         {
                             lstrooms = new List<RoomsType>();
                             RoomStayCandidatesType[] roomstays = _searchRequest.Request.Rooms;
                             GetRoomTypes(hotel, ref lstrooms, ref RoomAmenities, ref OtherAmenities, roomstays, searchTraceId, objresult.SourceId);
-                            lstrooms = lstrooms.GroupBy(o => new { o.TotalPrice, o.RoomType }).Select(p => p.FirstOrDefault() as RoomsType).ToList().Distinct().ToList();
+                            lstrooms = lstrooms.GroupBy(o => new { o.TotalPrice, o.RoomType }).Select(p => p.FirstOrDefault()).ToList().Distinct().ToList();
                             objresult.RoomTypes = lstrooms.ToArray();
                             pRooms = Common.Serialize<HotelRoomRS>(objresult);
                         }
@@ -1207,7 +1180,7 @@ namespace HotelSources
                                 obj.Amount = Math.Round(Convert.ToDecimal(cnxpolicy.Amount.Replace(",", ".")) / (Convert.ToInt16(rate.Rooms)) * ConversionRate, 2);
                                 // Each room's penalty window ends at check-in minus the agent's
                                 // prepayment deadline.
-                                obj.End = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start).AddDays(-_searchRequest.Agent.PrePaymentDeadline);
+                                obj.End = _searchRequest.Request.StayDateRange.Start.AddDays(-_searchRequest.Agent.PrePaymentDeadline);
                                 obj.Start = (((Convert.ToDateTime(cnxpolicy.From).AddDays(-_searchRequest.Agent.PrePaymentDeadline)).Date >= DateTime.Now.Date) ? Convert.ToDateTime(cnxpolicy.From).AddDays(-_searchRequest.Agent.PrePaymentDeadline) : DateTime.Now.Date);
                                 obj.Room = RoomNo.ToString();
                                 objCancellationlst.Add(obj);
@@ -1226,7 +1199,7 @@ namespace HotelSources
                                     // and the info text.
                                     j = j + 1;
                                 }
-                                CancelPolicy.getCancelPolicyDeadLine(ref objTemp, _searchRequest.Agent, Convert.ToDateTime(cnxpolicy.From), (Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start) < Convert.ToDateTime(cnxpolicy.From)) ? Convert.ToDateTime(cnxpolicy.From) : Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start), traceid, "HotelBeds", ref list);
+                                CancelPolicy.getCancelPolicyDeadLine(ref objTemp, _searchRequest.Agent, Convert.ToDateTime(cnxpolicy.From), (_searchRequest.Request.StayDateRange.Start < Convert.ToDateTime(cnxpolicy.From)) ? Convert.ToDateTime(cnxpolicy.From) : _searchRequest.Request.StayDateRange.Start, traceid, "HotelBeds", ref list);
                                 objCancelPenalties.CancelPenalties = list.ToArray();
                             }
                         }
@@ -1234,8 +1207,8 @@ namespace HotelSources
                         {
                             CommonCancelPolicy obj = new CommonCancelPolicy();
                             obj.Amount = Math.Round(((rate.Net != null ? Convert.ToDecimal(rate.Net) : Convert.ToDecimal(rate.SellingRate)) / Convert.ToInt16(rate.Rooms)) * ConversionRate, 2);
-                            obj.End = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start);
-                            obj.Start = Convert.ToDateTime(DateTime.Now);
+                            obj.End = _searchRequest.Request.StayDateRange.Start;
+                            obj.Start = DateTime.Now;
                             obj.Room = RoomNo.ToString();
                             objCancellationlst.Add(obj); //No cancellation Policy then take entire amount
                             CancelPolicy.getDefaultCancelPolicy(ref objCancelPenalties, _searchRequest.Request.StayDateRange.End);
@@ -1256,7 +1229,7 @@ namespace HotelSources
                         BoardBasis = roomtype.BoardBasis.Split(',').ToList();
 
                         if (BoardBasis.All(x => x.Contains(roomtype.BoardBasis.Split(',')[0])))
-                            roomtype.FilterMealType = MapHotelBoardBasis.GetMappedBoardBasis(roomtype.BoardBasis.Split(',')[0].ToString().ToUpper());
+                            roomtype.FilterMealType = MapHotelBoardBasis.GetMappedBoardBasis(roomtype.BoardBasis.Split(',')[0].ToUpper());
 
                         roomtype.RoomType = HotelRoomsInfo.GetHotelRoomInfo(RoomType);
                         roomtype.BoardBasis = HotelRoomsInfo.GetHotelRoomInfo(BoardBasis);
@@ -1265,7 +1238,6 @@ namespace HotelSources
                     roomtype.OtherFacilities = OtherAmenities;
                     List<CommonCancelPolicy> objfilteredcancellationlst = objCancellationlst.Where(o => o.Start.Date <= DateTime.Now.Date && o.Amount != decimal.Zero).ToList();
                     List<CancelPenaltyType> lstcanceldate= new List<CancelPenaltyType>();
-                    List<CommonCancelPolicy> lstcancellationpolicy = new List<CommonCancelPolicy>();
                     List<String> Datelist = new List<string>();
                     
                     // Each room's penalty window is keyed as "start_end" so rooms sharing the same
@@ -1287,15 +1259,15 @@ namespace HotelSources
                             objCancelPenalty1.AmountPercent = new AmountPercentType();
                             objCancelPenalty1.AmountPercent.Amount = 0;
                             objCancelPenalty1.AmountPercent.BasisType = AmountPercentTypeBasisType.Nights;
-                            objCancelPenalty1.Start = Convert.ToDateTime((DateTime.Now).Date).Date;
-                            objCancelPenalty1.End = Convert.ToDateTime(LeadDateList[0].Date).Date.AddDays(-1);
+                            objCancelPenalty1.Start = DateTime.Now.Date;
+                            objCancelPenalty1.End = LeadDateList[0].Date.AddDays(-1);
                             lstcanceldate.Add(objCancelPenalty1);
                         }
                     }
                     Datelist = Datelist.Distinct().ToList();
                     for (int i = 0; i < Datelist.Count; i++)
                     {
-                        List<CommonCancelPolicy> getTotalCancelPolicy = objCancellationlst.Where(o => o.Start.Date <= Convert.ToDateTime(Datelist[i].ToString().Split('_')[0]).Date && o.End.Date >= Convert.ToDateTime(Datelist[i].ToString().Split('_')[1]).Date).ToList();
+                        List<CommonCancelPolicy> getTotalCancelPolicy = objCancellationlst.Where(o => o.Start.Date <= Convert.ToDateTime(Datelist[i].Split('_')[0]).Date && o.End.Date >= Convert.ToDateTime(Datelist[i].Split('_')[1]).Date).ToList();
                         // A window is kept only when every requested room has a penalty covering
                         // it. Its amount is the sum across the rooms, so 50 and 70 give 120.
                         if (Rooms.Length == getTotalCancelPolicy.Count)
@@ -1304,8 +1276,8 @@ namespace HotelSources
                             objCancelPenalty1.AmountPercent = new AmountPercentType();
                             objCancelPenalty1.AmountPercent.Amount = getTotalCancelPolicy.Sum(o => o.Amount);
                             objCancelPenalty1.AmountPercent.BasisType = AmountPercentTypeBasisType.Nights;
-                            objCancelPenalty1.Start = Convert.ToDateTime(Datelist[i].ToString().Split('_')[0]).Date;
-                            objCancelPenalty1.End = Convert.ToDateTime(Datelist[i].ToString().Split('_')[1]).Date;
+                            objCancelPenalty1.Start = Convert.ToDateTime(Datelist[i].Split('_')[0]).Date;
+                            objCancelPenalty1.End = Convert.ToDateTime(Datelist[i].Split('_')[1]).Date;
                             lstcanceldate.Add(objCancelPenalty1);
                         }
                     }
@@ -1321,8 +1293,8 @@ namespace HotelSources
                             objCancelPenalty.AmountPercent = new AmountPercentType();
                             objCancelPenalty.AmountPercent.Amount = lstcanceldate[0].AmountPercent.Amount;
                             objCancelPenalty.AmountPercent.BasisType = AmountPercentTypeBasisType.Nights;
-                            objCancelPenalty.Start = Convert.ToDateTime((DateTime.Now).Date).Date;
-                            objCancelPenalty.End = Convert.ToDateTime(Datelist[j].ToString().Split('_')[1]).Date;
+                            objCancelPenalty.Start = DateTime.Now.Date;
+                            objCancelPenalty.End = Convert.ToDateTime(Datelist[j].Split('_')[1]).Date;
                             lstcanceldate.Clear();
                             lstcanceldate.Add(objCancelPenalty);
                         }
@@ -1369,7 +1341,7 @@ namespace HotelSources
                     // Every remaining penalty is overwritten with the full converted room total,
                     // and its start is moved one day earlier. The per-window sums built above
                     // therefore affect only which windows survive, not the amounts shown.
-                    objlst.ForEach(x => { x.AmountPercent.Amount = Convert.ToDecimal(roomtype.TotalPrice); x.Start = x.Start.AddDays(-1); });
+                    objlst.ForEach(x => { x.AmountPercent.Amount = roomtype.TotalPrice; x.Start = x.Start.AddDays(-1); });
                     if (roomtype.CancelPolicies != null && roomtype.CancelPolicies.CancelPenalties.Length != 0)
                         roomtype.CancelPolicies.CancelPenalties = ObjCnx.CancelPenalties.ToArray();
                     else
@@ -1425,7 +1397,7 @@ namespace HotelSources
                     objTemp.AmountPercent.BasisType = AmountPercentTypeBasisType.Nights;
                     objTemp.AmountPercent.Amount = Math.Round(Convert.ToDecimal(cancelpolicy.Attributes["amount"].InnerText.Replace(",", ".")) * ConversionRate, 2);
                     DateTime dtFrom = Convert.ToDateTime(cancelpolicy.Attributes["from"].InnerText);
-                    DateTime StartDate = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start);
+                    DateTime StartDate = _searchRequest.Request.StayDateRange.Start;
                     CancelPolicy.getCancelPolicyDeadLine(ref objTemp, _searchRequest.Agent, dtFrom, (StartDate < dtFrom) ? dtFrom : StartDate, traceid, "HotelBeds", ref list);
                 }
                 objCancelPenalties.CancelPenalties = list.ToArray();
@@ -1544,7 +1516,6 @@ namespace HotelSources
                 response.TraceId = traceid;
                 response.Status = "Fail";
                 string info = string.Empty;
-                string Text = string.Empty;
                 int RoomNo = 0;
                 List<CommonCancelPolicy> objCancellationlst = new List<CommonCancelPolicy>();
                 RoomsType roomtype = new RoomsType();
@@ -1583,7 +1554,7 @@ namespace HotelSources
                                                 // the rate's room count, not the supplier's policy
                                                 // amount.
                                                 objcancellationpolicy.Amount = Math.Round(Convert.ToDecimal(Result.Hotel.TotalNet.Replace(",", ".")) / (Convert.ToInt16(bases.Rooms)) * ConversionRate, 2);
-                                                objcancellationpolicy.End = Convert.ToDateTime(CheckRatesRequest.StayDateRange.Start).AddDays(-CheckRatesRequest.Agent.PrePaymentDeadline);
+                                                objcancellationpolicy.End = CheckRatesRequest.StayDateRange.Start.AddDays(-CheckRatesRequest.Agent.PrePaymentDeadline);
                                                 objcancellationpolicy.Start = (((Convert.ToDateTime(cancelpolicy.From).AddDays(-CheckRatesRequest.Agent.PrePaymentDeadline)).Date >= DateTime.Now.Date) ? Convert.ToDateTime(cancelpolicy.From).AddDays(-CheckRatesRequest.Agent.PrePaymentDeadline) : DateTime.Now.Date);
                                                 objcancellationpolicy.Room = RoomNo.ToString();
                                                 objCancellationlst.Add(objcancellationpolicy);
@@ -1599,7 +1570,7 @@ namespace HotelSources
                                                     s = s + 1;
                                                 }
                                                 dtStartCanc = Convert.ToDateTime(cancelpolicy.From);
-                                                DateTime StartDate = Convert.ToDateTime(CheckRatesRequest.StayDateRange.Start);
+                                                DateTime StartDate = CheckRatesRequest.StayDateRange.Start;
                                                 CancelPolicy.getCancelPolicyDeadLine(ref objTemp, CheckRatesRequest.Agent, dtStartCanc, (StartDate < dtStartCanc) ? dtStartCanc : StartDate, traceid, "HotelBeds", ref list);
 
                                                 objCancelPenalties.CancelPenalties = list.ToArray();
@@ -1609,8 +1580,8 @@ namespace HotelSources
                                         {
                                             objcancellationpolicy = new CommonCancelPolicy();
                                             objcancellationpolicy.Amount = Math.Round(((bases.Net != null ? Convert.ToDecimal(bases.Net) : Convert.ToDecimal(bases.SellingRate)) / Convert.ToInt16(bases.Rooms)) * ConversionRate, 2);
-                                            objcancellationpolicy.End = Convert.ToDateTime(_searchRequest.Request.StayDateRange.Start);
-                                            objcancellationpolicy.Start = Convert.ToDateTime(DateTime.Now);
+                                            objcancellationpolicy.End = _searchRequest.Request.StayDateRange.Start;
+                                            objcancellationpolicy.Start = DateTime.Now;
                                             objcancellationpolicy.Room = RoomNo.ToString();
                                             objCancellationlst.Add(objcancellationpolicy); //No cancellation Policy then take entire amount
                                             CancelPolicy.getDefaultCancelPolicy(ref objCancelPenalties, _searchRequest.Request.StayDateRange.End);
@@ -1675,7 +1646,7 @@ namespace HotelSources
                 // The supplier is called only when the IsBookingLive setting is exactly "1".
                 // Otherwise the attempt is logged as a failed interaction and an empty result is
                 // returned.
-                if (Convert.ToString(ConfigurationManager.AppSettings["IsBookingLive"]) == "1" && GetSupplierRS(pRequest, bookingURL, ref pBookingRS))
+                if (ConfigurationManager.AppSettings["IsBookingLive"] == "1" && GetSupplierRS(pRequest, bookingURL, ref pBookingRS))
                 {
                     try
                     {
@@ -1698,7 +1669,7 @@ namespace HotelSources
                 // The raw supplier response is saved whether or not the booking succeeded.
                 Audit.SaveXml("HB/Booking/RS_" + traceid, pBookingRS);
 
-                if (Convert.ToString(ConfigurationManager.AppSettings["IsSaveBookingLogs"]) == "1")
+                if (ConfigurationManager.AppSettings["IsSaveBookingLogs"] == "1")
                     Audit.CopyLogsByTraceId(traceid, BookRequest.FileBookingId, "HB");
             }
             else
@@ -1823,7 +1794,7 @@ namespace HotelSources
                                     // Every penalty uses the booking's converted totalNet as its
                                     // amount.
                                     objcancellationpolicy.Amount = Math.Round(Convert.ToDecimal(tempNode.Attributes["totalNet"].Value.Replace(",", ".")) * ConversionRate, 2);
-                                    objcancellationpolicy.End = Convert.ToDateTime(BookingRQ.StayDateRange.Start).AddDays(-BookingRQ.Agent.PrePaymentDeadline);
+                                    objcancellationpolicy.End = BookingRQ.StayDateRange.Start.AddDays(-BookingRQ.Agent.PrePaymentDeadline);
                                     objcancellationpolicy.Start = (((Convert.ToDateTime(cancelpolicy.Attributes["from"].Value).AddDays(-BookingRQ.Agent.PrePaymentDeadline)).Date >= DateTime.Now.Date) ? Convert.ToDateTime(cancelpolicy.Attributes["from"].Value).AddDays(-BookingRQ.Agent.PrePaymentDeadline) : DateTime.Now.Date);
                                     objcancellationpolicy.Room = "0";
                                     objCancellationlst.Add(objcancellationpolicy);
@@ -1832,7 +1803,7 @@ namespace HotelSources
                                     objTemp.AmountPercent.BasisType = AmountPercentTypeBasisType.Nights;
                                     objTemp.AmountPercent.Amount = Math.Round(Convert.ToDecimal(tempNode.Attributes["totalNet"].Value.Replace(",", ".")) * ConversionRate, 2);
                                     DateTime dtFrom = Convert.ToDateTime(cancelpolicy.Attributes["from"].Value);
-                                    DateTime StartDate = Convert.ToDateTime(BookingRQ.StayDateRange.Start);
+                                    DateTime StartDate = BookingRQ.StayDateRange.Start;
                                     CancelPolicy.getCancelPolicyDeadLine(ref objTemp, BookingRQ.Agent, dtFrom, (StartDate < dtFrom) ? dtFrom : StartDate, traceid, "HotelBeds", ref list);
                                 }
                                 objCancelPenalties.CancelPenalties = list.ToArray();
@@ -1843,8 +1814,8 @@ namespace HotelSources
                                 // Without supplier policies a fixed non-zero amount is used, so
                                 // this entry passes the non-zero filter below.
                                 objcancellationpolicy.Amount = 100;
-                                objcancellationpolicy.End = Convert.ToDateTime(BookingRQ.StayDateRange.Start);
-                                objcancellationpolicy.Start = Convert.ToDateTime(DateTime.Now);
+                                objcancellationpolicy.End = BookingRQ.StayDateRange.Start;
+                                objcancellationpolicy.Start = DateTime.Now;
                                 objcancellationpolicy.Room = "0";
                                 objCancellationlst.Add(objcancellationpolicy);
                                 CancelPolicy.getDefaultCancelPolicy(ref objCancelPenalties, BookingRQ.StayDateRange.End);
@@ -1852,7 +1823,6 @@ namespace HotelSources
 
                             List<CommonCancelPolicy> objfilteredcancellationlst = objCancellationlst.Where(o => o.Start.Date <= DateTime.Now.Date && o.Amount != decimal.Zero).ToList();
                             List<CancelPenaltyType> lstcanceldate= new List<CancelPenaltyType>();
-                            List<CommonCancelPolicy> lstcancellationpolicy = new List<CommonCancelPolicy>();
                             List<string> DateList = new List<string>();
                             
                             for (int i = 0; i < objCancellationlst.Count; i++)
@@ -1869,23 +1839,23 @@ namespace HotelSources
                                     objCancelPenalty1.AmountPercent = new AmountPercentType();
                                     objCancelPenalty1.AmountPercent.Amount = 0;
                                     objCancelPenalty1.AmountPercent.BasisType = AmountPercentTypeBasisType.Nights;
-                                    objCancelPenalty1.Start = Convert.ToDateTime((DateTime.Now).Date).Date;
-                                    objCancelPenalty1.End = Convert.ToDateTime(LeadDateList[0].Date).Date.AddDays(-1);
+                                    objCancelPenalty1.Start = DateTime.Now.Date;
+                                    objCancelPenalty1.End = LeadDateList[0].Date.AddDays(-1);
                                     lstcanceldate.Add(objCancelPenalty1);
                                 }
                             }
                             DateList = DateList.Distinct().ToList();
                             for (int i = 0; i < DateList.Count; i++)
                             {
-                                List<CommonCancelPolicy> getTotalCancelPolicy = objCancellationlst.Where(o => o.Start.Date <= Convert.ToDateTime(DateList[i].ToString().Split('_')[0]).Date && o.End.Date >= Convert.ToDateTime(DateList[i].ToString().Split('_')[1]).Date).ToList();
+                                List<CommonCancelPolicy> getTotalCancelPolicy = objCancellationlst.Where(o => o.Start.Date <= Convert.ToDateTime(DateList[i].Split('_')[0]).Date && o.End.Date >= Convert.ToDateTime(DateList[i].Split('_')[1]).Date).ToList();
                                 if (BookingRQ.Rooms.Length == getTotalCancelPolicy.Count)
                                 {
                                     CancelPenaltyType objCancelPenalty1 = new CancelPenaltyType();
                                     objCancelPenalty1.AmountPercent = new AmountPercentType();
                                     objCancelPenalty1.AmountPercent.Amount = getTotalCancelPolicy.Sum(o => o.Amount);
                                     objCancelPenalty1.AmountPercent.BasisType = AmountPercentTypeBasisType.Nights;
-                                    objCancelPenalty1.Start = Convert.ToDateTime(DateList[i].ToString().Split('_')[0]).Date;
-                                    objCancelPenalty1.End = Convert.ToDateTime(DateList[i].ToString().Split('_')[1]).Date;
+                                    objCancelPenalty1.Start = Convert.ToDateTime(DateList[i].Split('_')[0]).Date;
+                                    objCancelPenalty1.End = Convert.ToDateTime(DateList[i].Split('_')[1]).Date;
                                     lstcanceldate.Add(objCancelPenalty1);
                                 }
                             }
@@ -1898,8 +1868,8 @@ namespace HotelSources
                                     objCancelPenalty.AmountPercent = new AmountPercentType();
                                     objCancelPenalty.AmountPercent.Amount = lstcanceldate[0].AmountPercent.Amount;
                                     objCancelPenalty.AmountPercent.BasisType = AmountPercentTypeBasisType.Nights;
-                                    objCancelPenalty.Start = Convert.ToDateTime((DateTime.Now).Date).Date;
-                                    objCancelPenalty.End = Convert.ToDateTime(DateList[j].ToString().Split('_')[1]).Date;
+                                    objCancelPenalty.Start = DateTime.Now.Date;
+                                    objCancelPenalty.End = Convert.ToDateTime(DateList[j].Split('_')[1]).Date;
                                     lstcanceldate.Clear();
                                     lstcanceldate.Add(objCancelPenalty);
                                 }
@@ -1972,7 +1942,7 @@ namespace HotelSources
                         {
                             Audit.SaveXml("HB/Cancel/RS_" + traceid, pCancelBookingRS);
 
-                            if (Convert.ToString(ConfigurationManager.AppSettings["IsSaveBookingLogs"]) == "1")
+                            if (ConfigurationManager.AppSettings["IsSaveBookingLogs"] == "1")
                                 Audit.CopyLogsByTraceId(traceid, CancelRequest.FileBookingId, "HB");
 
                             XmlDocument xmlresult = new XmlDocument();
@@ -2133,8 +2103,7 @@ namespace HotelSources
 
         private string GetInfo(string total, string currency, XmlNodeList Cancelpolicy)
         {
-            string Info = string.Empty;
-            Info = total + "|" + currency;
+            string Info = total + "|" + currency;
             // Only the first policy date is used, rebuilt from its first ten characters as
             // yyyy-MM-dd. Without policies today's date is used.
             if (Cancelpolicy != null && Cancelpolicy.Count > 0)
@@ -2145,8 +2114,7 @@ namespace HotelSources
         }
         private string GetInfo(string total, string currency, CancellationPolicies Cancelpolicy)
         {
-            string Info = string.Empty;
-            Info = total + "|" + currency;
+            string Info = total + "|" + currency;
             // Same format as the XmlNodeList overload. It reads From of the first
             // CancellationPolicy entry.
             if (Cancelpolicy.CancellationPolicy != null)
@@ -2163,8 +2131,7 @@ namespace HotelSources
         }
         private string EncryptInfo(string total, string currency, DateTime dateTime)
         {
-            string Info = string.Empty;
-            Info = total + "|" + currency + "|" + dateTime.ToString("yyyy-MM-dd");
+            string Info = total + "|" + currency + "|" + dateTime.ToString("yyyy-MM-dd");
             return EncryptDecryptData.Encode(Info);
         }
         private int LastMatchingRateIndex(RoomStayCandidatesType[] Rooms, XmlNodeList listconcepts, int roomTypeIndex, int roomnumber)

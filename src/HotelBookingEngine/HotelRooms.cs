@@ -19,10 +19,6 @@ namespace HotelBookingEngine
         public RoomsType[] RoomTypes { get; set; }
     }
 
-    public class Image
-    {
-    }
-
     public class BasicAmenity
     {
         /// <summary>Comma-separated room amenities of the hotel.</summary>
