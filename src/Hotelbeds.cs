@@ -1164,8 +1164,8 @@ namespace HotelSources
                         // Operator precedence matters here: the division by Rooms applies only to
                         // Net, and only when SellingRate is null. For example, SellingRate 320
                         // with Net 300 and Rooms 2 adds 320, while SellingRate null with Net 300
-                        // and Rooms 2 adds 150. The sum stays in the supplier currency until it
-                        // is encoded into RoomTypeCode.
+                        // and Rooms 2 adds 150. The sum stays in the supplier currency until its
+                        // conversion, after it is encoded into RoomTypeCode.
                         roomtype.TotalPrice = roomtype.TotalPrice + (Math.Round((rate.SellingRate != null ? ((Convert.ToDecimal(rate.SellingRate) > Convert.ToDecimal(rate.Net)) ? Convert.ToDecimal(rate.SellingRate) : Convert.ToDecimal(rate.Net)) : Convert.ToDecimal(rate.Net) / Convert.ToInt16(rate.Rooms)), 2));
 
                         CancelPenaltiesType objCancelPenalties = new CancelPenaltiesType();
